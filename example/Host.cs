@@ -89,7 +89,13 @@ namespace Example {
                         break;
                     case "key":
                         KeyCode key = Enum.Parse<KeyCode>(w[1], true);
-                        _ = w[2] == "down" ? Input.keysHeld.Add(key) : Input.keysHeld.Remove(key);
+                        if (w[2] == "down") {
+                            Input.keysHeld.Add(key);
+                        }
+                        else {
+                            Input.keysHeld.Remove(key);
+                        }
+
                         break;
                     case "carry":
                         player.m_inventory.AddItem(new ItemDrop.ItemData { m_name = "load", m_weight = Number(w[1]) });
