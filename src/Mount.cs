@@ -245,7 +245,7 @@ namespace MountUp {
                     }
 
                     ZDO ToDZDO = ZDOMan.instance.GetZDO(mountChar.GetZDOID());
-                    ToDZDO.Set("rider", -1);
+                    ToDZDO.Set("rider", -1L);
                     mountChar.GetBaseAI().enabled = true;
                     logger.LogInfo("Enabling mount AI");
                     mountChar.GetBaseAI().SetPatrolPoint();
@@ -296,7 +296,7 @@ namespace MountUp {
                 if (mountChar && p && mount.GetComponent<Mountable>()) {
                     CollisionsOn(p, mountChar);
                     ZDO ToDZDO = ZDOMan.instance.GetZDO(mount.GetComponent<Character>().GetZDOID());
-                    ToDZDO.Set("passenger", -1);
+                    ToDZDO.Set("passenger", -1L);
                 }
             }
         }

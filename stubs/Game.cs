@@ -13,9 +13,15 @@ public struct ZDOID {
     public override string ToString() => m_id.ToString();
 }
 
+//ints and longs are kept apart: GetLong doesn't see a value set as an int
 public class ZDO {
     public ZDOID m_uid;
+    private readonly Dictionary<string, int> m_ints = new();
     private readonly Dictionary<string, long> m_longs = new();
+
+    public void Set(string name, int value) {
+        m_ints[name] = value;
+    }
 
     public void Set(string name, long value) {
         m_longs[name] = value;

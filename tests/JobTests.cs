@@ -22,6 +22,9 @@ namespace Tests {
             Humanoid lox = host.Spawn("Lox", true, 1);
             host.Run("player Bob 2 0 0");
             host.Run("remote Bob Mount 1");
+            host.Run("player Carol 2 0 0");
+            host.Run("remote Carol Ride 1");
+            host.Run("remote Carol Unride 1");
             Input.keysHeld.Add(KeyCode.LeftShift);
             player.Interact(lox.gameObject, false);
             Assert.Equal(lox.GetComponent<Mountable>().PassengerMountPoint.transform, player.GetAttachPoint());

@@ -36,16 +36,21 @@ namespace Tests {
         }
 
         [Theory]
-        [InlineData(2f, false, false)]
-        [InlineData(9f, false, true)]
-        [InlineData(2f, true, true)]
-        public void ARiderOverFourMetresAwayOrGoneFreesTheSeat(float riderX, bool riderLeaves, bool mounts) {
+        [InlineData(2f, false, false, false)]
+        [InlineData(9f, false, false, true)]
+        [InlineData(2f, true, false, true)]
+        [InlineData(2f, false, true, true)]
+        public void ARiderOverFourMetresAwayGoneOrOffFreesTheSeat(float riderX, bool riderLeaves, bool riderUnmounts, bool mounts) {
             Start();
             Humanoid wolf = host.Spawn("Wolf", true, 1);
             host.Run($"player Bob {riderX} 0 0");
             host.Run("remote Bob Mount 1");
             if (riderLeaves) {
                 Object.Destroy(host.players["Bob"].gameObject);
+            }
+
+            if (riderUnmounts) {
+                host.Run("remote Bob Unmount 1");
             }
 
             Input.keysHeld.Add(KeyCode.LeftShift);
