@@ -207,8 +207,8 @@ namespace MountUp {
                         mountable.MountSpeeds();
                     }
 
-                    ZDO ToDZDO = ZDOMan.instance.GetZDO(mountChar.GetZDOID());
-                    ToDZDO.Set("rider", p.GetPlayerID());
+                    ZDO mountZdo = ZDOMan.instance.GetZDO(mountChar.GetZDOID());
+                    mountZdo.Set("rider", p.GetPlayerID());
                     mountChar.GetBaseAI().enabled = false;
                     logger.LogInfo("Disabling mount AI");
                 }
@@ -244,8 +244,8 @@ namespace MountUp {
                         mountable.ResetSpeeds();
                     }
 
-                    ZDO ToDZDO = ZDOMan.instance.GetZDO(mountChar.GetZDOID());
-                    ToDZDO.Set("rider", -1L);
+                    ZDO mountZdo = ZDOMan.instance.GetZDO(mountChar.GetZDOID());
+                    mountZdo.Set("rider", -1L);
                     mountChar.GetBaseAI().enabled = true;
                     logger.LogInfo("Enabling mount AI");
                     mountChar.GetBaseAI().SetPatrolPoint();
@@ -271,8 +271,8 @@ namespace MountUp {
                 Player p = player.GetComponent<Player>();
                 if (mountChar && p && mountChar.IsTamed() && mount.GetComponent<Mountable>()) {
                     CollisionsOff(p, mountChar);
-                    ZDO ToDZDO = ZDOMan.instance.GetZDO(mount.GetComponent<Character>().GetZDOID());
-                    ToDZDO.Set("passenger", p.GetPlayerID());
+                    ZDO mountZdo = ZDOMan.instance.GetZDO(mount.GetComponent<Character>().GetZDOID());
+                    mountZdo.Set("passenger", p.GetPlayerID());
                 }
             }
         }
@@ -295,36 +295,36 @@ namespace MountUp {
                 Player p = player.GetComponent<Player>();
                 if (mountChar && p && mount.GetComponent<Mountable>()) {
                     CollisionsOn(p, mountChar);
-                    ZDO ToDZDO = ZDOMan.instance.GetZDO(mount.GetComponent<Character>().GetZDOID());
-                    ToDZDO.Set("passenger", -1L);
+                    ZDO mountZdo = ZDOMan.instance.GetZDO(mount.GetComponent<Character>().GetZDOID());
+                    mountZdo.Set("passenger", -1L);
                 }
             }
         }
 
         //RPCs for controlling the mount
         public static void RPC_MountControl(long sender, ZDOID characterID, Vector3 movedir, bool run) {
-            GameObject gameObject = ZNetScene.instance.FindInstance(characterID);
-            if (gameObject != null) {
-                Character component = gameObject.GetComponent<Character>();
-                if (component && component.IsTamed() && gameObject.GetComponent<Mountable>()) {
+            GameObject mount = ZNetScene.instance.FindInstance(characterID);
+            if (mount != null) {
+                Character mountChar = mount.GetComponent<Character>();
+                if (mountChar && mountChar.IsTamed() && mount.GetComponent<Mountable>()) {
                     if (movedir != Vector3.zero) {
-                        MoveTowards(component, movedir, run);
+                        MoveTowards(mountChar, movedir, run);
                     }
                     else {
-                        StopMoving(component);
+                        StopMoving(mountChar);
                     }
                 }
             }
         }
 
         public static void RPC_Attack(long sender, ZDOID characterID, int attackIndex) {
-            GameObject gameObject = ZNetScene.instance.FindInstance(characterID);
-            if (gameObject != null) {
-                Character component = gameObject.GetComponent<Character>();
-                Mountable mountable = gameObject.GetComponent<Mountable>();
-                if (component && mountable && component.IsTamed()) {
-                    ((Humanoid)component).EquipItem(mountable.GetAttack(attackIndex), true);
-                    component.StartAttack(null, false);
+            GameObject mount = ZNetScene.instance.FindInstance(characterID);
+            if (mount != null) {
+                Character mountChar = mount.GetComponent<Character>();
+                Mountable mountable = mount.GetComponent<Mountable>();
+                if (mountChar && mountable && mountChar.IsTamed()) {
+                    ((Humanoid)mountChar).EquipItem(mountable.GetAttack(attackIndex), true);
+                    mountChar.StartAttack(null, false);
                 }
             }
         }
@@ -337,9 +337,9 @@ namespace MountUp {
             dir = dir.normalized;
             LookTowards(character, dir);
             if (character.GetBaseAI().m_smoothMovement) {
-                float num = Vector3.Angle(dir, character.GetVisual().transform.forward);
-                float num2 = 1f - Mathf.Clamp01(num / character.GetBaseAI().m_moveMinAngle);
-                Vector3 moveDir = character.GetVisual().transform.forward * num2;
+                float angle = Vector3.Angle(dir, character.GetVisual().transform.forward);
+                float speedFactor = 1f - Mathf.Clamp01(angle / character.GetBaseAI().m_moveMinAngle);
+                Vector3 moveDir = character.GetVisual().transform.forward * speedFactor;
                 moveDir.y = dir.y;
                 character.SetMoveDir(moveDir);
                 character.SetRun(run);
@@ -369,10 +369,10 @@ namespace MountUp {
 
         private static bool IsLookingTowards(Character character, Vector3 dir, float minAngle) {
             dir.y = 0f;
-            Vector3 lhs = character.GetVisual().transform.forward;
-            lhs.y = 0f;
-            float num = Vector3.Angle(dir, lhs);
-            return num < minAngle;
+            Vector3 forward = character.GetVisual().transform.forward;
+            forward.y = 0f;
+            float angle = Vector3.Angle(dir, forward);
+            return angle < minAngle;
         }
 
         private static void LookTowards(Character character, Vector3 dir) {
@@ -419,7 +419,7 @@ namespace MountUp {
         }
 
         [HarmonyPatch(typeof(FejdStartup), "SetupObjectDB")]
-        private static class ObjectDB_CopyOtherDB_Patch {
+        private static class FejdStartup_SetupObjectDB_Patch {
             //set the Mountable Components on the tameable prefabs here
             private static void Postfix() {
                 foreach (Tameable obj in Resources.FindObjectsOfTypeAll<Tameable>()) {
@@ -491,9 +491,9 @@ namespace MountUp {
                     if (Input.GetKey(mountModifierKey.Value) && !isMounted && !isPassenger) {
                         //modifier + interact -> mount
                         logger.LogInfo($"{user.GetHoverName()} wants to mount {___m_character.GetHoverName()}");
-                        Transform vector;
+                        Transform attachPoint;
                         Vector3 vector2 = new Vector3(0f, 0f, 0f);
-                        String s = "attach_chair";
+                        String attachAnimation = "attach_chair";
 
                         long rpcplayerID = Game.instance.GetPlayerProfile().GetPlayerID();
                         //If nobody's riding try to ride
@@ -506,10 +506,10 @@ namespace MountUp {
                             user.StopEmote();
                             user.AttachStop();
                             //set up mount instance
-                            vector = mountable.MountPoint.transform;
+                            attachPoint = mountable.MountPoint.transform;
                             isMounted = true;
 
-                            user.AttachStart(vector, false, false, s, vector2);
+                            user.AttachStart(attachPoint, false, false, attachAnimation, vector2);
                             mount = ___m_character;
                             CollisionsOff(user, mount);
                             ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Mount",
@@ -531,14 +531,14 @@ namespace MountUp {
                             user.StopEmote();
                             user.AttachStop();
                             //set up passenger instance
-                            vector = mountable.PassengerMountPoint.transform;
+                            attachPoint = mountable.PassengerMountPoint.transform;
                             isPassenger = true;
                             mount = ___m_character;
                             CollisionsOff(user, mount);
 
                             ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Ride",
                                 rpcplayerID, mount.GetZDOID());
-                            user.AttachStart(vector, false, false, s, vector2);
+                            user.AttachStart(attachPoint, false, false, attachAnimation, vector2);
 
                             //don't want to do anything else once we're trying to mount, so return
                             return false;
@@ -636,15 +636,15 @@ namespace MountUp {
                 }
 
                 long localplayerID = Game.instance.GetPlayerProfile().GetPlayerID();
-                long foundrider = mountZdo.GetLong("passenger", 0);
-                if (localplayerID == foundrider || foundrider == -1) {
+                long foundPassenger = mountZdo.GetLong("passenger", 0);
+                if (localplayerID == foundPassenger || foundPassenger == -1) {
                     logger.LogInfo("Same Passenger ID or Current Passenger None");
                     return true;
                 }
 
                 List<Player> players = Player.GetAllPlayers();
                 foreach (Player p in players) {
-                    if (p.GetPlayerID() == foundrider) {
+                    if (p.GetPlayerID() == foundPassenger) {
                         logger.LogInfo($"Distance: {Vector3.Distance(p.transform.position, foundMountable.PassengerMountPoint.transform.position)}");
                         if (Vector3.Distance(p.transform.position, foundMountable.PassengerMountPoint.transform.position) > 4) { //taking that they'd be thrown off or have died
                             logger.LogInfo("Current Passenger Distant");
@@ -686,19 +686,19 @@ namespace MountUp {
                         Destroy(last.gameObject);
                     }
 
-                    GameObject RTC_MountPoint = new GameObject("MountPoint")
+                    GameObject mountPointObject = new GameObject("MountPoint")
                         { transform = { parent = referenceVisual.transform } };
                     //create a transform that we can use for the attach target
                     
-                    Vector3 MountPointPosition = new Vector3(0.0f, 0.6997871f, -0.2250879f);
+                    Vector3 mountPointPosition = new Vector3(0.0f, 0.6997871f, -0.2250879f);
                     
                     Quaternion rotation = new Quaternion();
                     
                     rotation = referenceVisual.transform.rotation;
-                    RTC_MountPoint.transform.rotation = rotation;
-                    RTC_MountPoint.transform.localPosition = MountPointPosition;
+                    mountPointObject.transform.rotation = rotation;
+                    mountPointObject.transform.localPosition = mountPointPosition;
                     
-                    Transform mountPoint = RTC_MountPoint.transform; //create a transform that we can use for the attach target
+                    Transform mountPoint = mountPointObject.transform; //create a transform that we can use for the attach target
                     Vector3 vector2 = new Vector3(0f, 0f, 0f);
                     String s = "attach_chair";
                     //start the attach
@@ -735,9 +735,9 @@ namespace MountUp {
                             break;
                     }
 
-                    float num = 5f * modifier;
-                    __instance.m_seman.ModifyRunStaminaDrain(num, ref num);
-                    __instance.UseStamina(dt * num);
+                    float staminaDrain = 5f * modifier;
+                    __instance.m_seman.ModifyRunStaminaDrain(staminaDrain, ref staminaDrain);
+                    __instance.UseStamina(dt * staminaDrain);
                 }
             }
         }
@@ -745,7 +745,7 @@ namespace MountUp {
         [HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
         private class Player_SetControls_patch {
             private static float m_sendMountControlTime = 0f;
-            private static MethodInfo m_MyExtraMethod = SymbolExtensions.GetMethodInfo((() => NotMounted()));
+            private static MethodInfo m_notMountedMethod = SymbolExtensions.GetMethodInfo((() => NotMounted()));
 
             //the meat of the class
             private static void Prefix(ref Vector3 movedir, ref bool attack, ref bool attackHold, ref bool secondaryAttack, ref bool block, ref bool blockHold, bool jump, bool crouch, bool run, bool autoRun, Player __instance, Vector3 ___m_lookDir, ZNetView ___m_nview) {
@@ -808,12 +808,12 @@ namespace MountUp {
                         block = false;
                         blockHold = false;
                         secondaryAttack = false;
-                        Vector3 vector = ___m_lookDir;
+                        Vector3 lookDir = ___m_lookDir;
                         if (!mount.IsFlying()) {
-                            vector.y = 0.0f;
+                            lookDir.y = 0.0f;
                         }
 
-                        vector.Normalize();
+                        lookDir.Normalize();
                         if (movedir != Vector3.zero) {
                             //If mounts use stamina, calculate stamina and apply it
                             if (runningMountsUseStamina.Value) {
@@ -825,8 +825,8 @@ namespace MountUp {
                                 __instance.m_run = run;
                             }
 
-                            movedir = movedir.z * vector +
-                                      movedir.x * Vector3.Cross(Vector3.up, vector);
+                            movedir = movedir.z * lookDir +
+                                      movedir.x * Vector3.Cross(Vector3.up, lookDir);
                         }
 
 
@@ -846,25 +846,25 @@ namespace MountUp {
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) {
                 //find this segment, since we want to skip all terrain related stuff when mounted
                 //we need to find a way to inject our EARLY into the movement function, to avoid terrain checking CPU time
-                bool foundlDNull = false;
+                bool foundLdnull = false;
                 bool foundCall = false;
                 bool executed = false;
                 foreach (CodeInstruction i in instructions) {
-                    if (!foundlDNull && i.opcode == OpCodes.Ldnull) {
-                        foundlDNull = true;
+                    if (!foundLdnull && i.opcode == OpCodes.Ldnull) {
+                        foundLdnull = true;
                         yield return i;
                     }
-                    else if (foundlDNull && !foundCall && i.opcode == OpCodes.Call) {
+                    else if (foundLdnull && !foundCall && i.opcode == OpCodes.Call) {
                         foundCall = true;
                         yield return i;
                     }
-                    else if (!executed & foundlDNull & foundCall && i.opcode == OpCodes.Brfalse) {
+                    else if (!executed & foundLdnull & foundCall && i.opcode == OpCodes.Brfalse) {
                         executed = true; //reached our target instruction, point we can inject stuff
                         //keep the jump call for later
                         CodeInstruction jumpcall = i;
                         yield return i;
                         //call our method, which will place a boolean on the tack that branch will use for the jump check
-                        yield return new CodeInstruction(OpCodes.Call, m_MyExtraMethod);
+                        yield return new CodeInstruction(OpCodes.Call, m_notMountedMethod);
                         //insert the jump
                         yield return jumpcall;
                     }
