@@ -481,7 +481,6 @@ namespace MountUp {
                 }
 
                 var type = mountable.Type;
-                var tname = ___m_character.GetHoverName();
                 
                 if ((type.Equals("Lox") && canMountLox.Value) || (type.Equals("Boar") && canMountBoar.Value) ||
                     (type.Equals("Wolf") && canMountWolf.Value) ||
@@ -492,8 +491,7 @@ namespace MountUp {
                         //modifier + interact -> mount
                         logger.LogInfo($"{user.GetHoverName()} wants to mount {___m_character.GetHoverName()}");
                         Transform attachPoint;
-                        Vector3 vector2 = new Vector3(0f, 0f, 0f);
-                        String attachAnimation = "attach_chair";
+                        string attachAnimation = "attach_chair";
 
                         long rpcplayerID = Game.instance.GetPlayerProfile().GetPlayerID();
                         //If nobody's riding try to ride
@@ -509,7 +507,7 @@ namespace MountUp {
                             attachPoint = mountable.MountPoint.transform;
                             isMounted = true;
 
-                            user.AttachStart(attachPoint, false, false, attachAnimation, vector2);
+                            user.AttachStart(attachPoint, false, false, attachAnimation, Vector3.zero);
                             mount = ___m_character;
                             CollisionsOff(user, mount);
                             ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Mount",
@@ -538,7 +536,7 @@ namespace MountUp {
 
                             ZRoutedRpc.instance.InvokeRoutedRPC(mount.GetOwner(), "Ride",
                                 rpcplayerID, mount.GetZDOID());
-                            user.AttachStart(attachPoint, false, false, attachAnimation, vector2);
+                            user.AttachStart(attachPoint, false, false, attachAnimation, Vector3.zero);
 
                             //don't want to do anything else once we're trying to mount, so return
                             return false;
@@ -692,19 +690,11 @@ namespace MountUp {
                     
                     Vector3 mountPointPosition = new Vector3(0.0f, 0.6997871f, -0.2250879f);
                     
-                    Quaternion rotation = new Quaternion();
-                    
-                    rotation = referenceVisual.transform.rotation;
-                    mountPointObject.transform.rotation = rotation;
+                    mountPointObject.transform.rotation = referenceVisual.transform.rotation;
                     mountPointObject.transform.localPosition = mountPointPosition;
                     
-                    Transform mountPoint = mountPointObject.transform; //create a transform that we can use for the attach target
-                    Vector3 vector2 = new Vector3(0f, 0f, 0f);
-                    String s = "attach_chair";
                     //start the attach
-                    __instance.AttachStart(mountPoint, false, false,
-                        s,
-                        vector2);
+                    __instance.AttachStart(mountPointObject.transform, false, false, "attach_chair", Vector3.zero);
                 }
             }
         }
@@ -789,7 +779,6 @@ namespace MountUp {
                     else {
                         //Else we're still mounted, so handle control
                         if (attack || secondaryAttack || block) {
-                            Mountable m = mount.GetComponent<Mountable>();
                             int attackIndex = 0;
                             if (secondaryAttack) {
                                 attackIndex = 1;
