@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 
 namespace Tests {
-    public class JobTests : HostTest {
+    public class FeatureTests : HostTest {
         [Fact]
         public void ModifierAndInteractSeatsThePlayerOnATamedCreature() {
             Start();
